@@ -124,15 +124,15 @@ namespace SolneNia
             },
             new ListChoice()
             {
-                Name="正装",Value="身体"
+                Name="正装",Value="Body"
             },
             new ListChoice()
             {
-                Name="头发",Value="头发" //hair
+                Name="头发",Value="Hair" //hair
             },
             new ListChoice()
             {
-                Name="头部",Value="头部"
+                Name="头部",Value="Head"
             },
             new ListChoice()
             {
@@ -140,11 +140,11 @@ namespace SolneNia
             },
             new ListChoice()
             {
-                Name="帽子",Value="帽子" //hat
+                Name="帽子",Value="Hat" //hat
             },
             new ListChoice()
             {
-                Name="鞋子",Value="鞋子"
+                Name="鞋子",Value="Shoes"
             },
             new ListChoice()
             {
@@ -176,23 +176,23 @@ namespace SolneNia
             },
             new ListChoice()
             {
-                Name="皮肤细节",Value="皮肤细节" //skindetail
+                Name="皮肤细节",Value="SkinDetail" //skindetail
             },
             new ListChoice()
             {
-                Name="纹身",Value="纹身"
+                Name="纹身",Value="Tattoo"
             },
             new ListChoice()
             {
-                Name="面部毛发",Value="泛指的胡子"
+                Name="面部毛发",Value="Beard"
             },
             new ListChoice()
             {
-                Name="帽子",Value="帽子"
+                Name="帽子",Value="Hat"
             },
             new ListChoice()
             {
-                Name="鞋子",Value="鞋子"
+                Name="鞋子",Value="Shoes"
             },
         };
 
@@ -1199,6 +1199,12 @@ namespace SolneNia
                         }));
                     });
             }
+        }
+
+        private void FilterAnimationField_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            // Narrows the clip list to the names that hold the filter text, ignoring case.
+            AnimationSelectListBox.Items.Filter = x => ((AnimationItem)x).Metadata.Name.ToLower().Contains(FilterAnimationField.Text.ToLower());
         }
 
         /// <summary>

@@ -110,7 +110,10 @@ namespace SolneNia.Tests
             var package = Package.OpenPackage(0, path, true);
             var source = new PackageResourceProvider(package);
             var geoms = source.FindAllByType(ResourceTypes.GEOM);
-            Assert.Equal(instance, source.FindAllByType(ResourceTypes.CASP).Single().Instance);
+            var opened = new CASPItem(Game.Files, source.FindAllByType(ResourceTypes.CASP).Single());
+            opened.Clear();
+            Assert.Equal(instance, opened.Instance);
+            Assert.Equal("yfTop_Blouse", opened.CASP.Name);
             Assert.Equal(2, geoms.Count());
 
             var geom = new GeometryResource(0, null);

@@ -3,7 +3,6 @@
 // whose data cannot be read, and a few animation clips.
 // Usage: StandInGame <folder>
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -20,7 +19,7 @@ using static CASPartResource.AgeGenderFlagsTS4;
 public static class StandInGame
 {
     public const ulong BrokenPart = 0x1FFF;
-    public const uint GeomGroup = 0x80000000;
+    private const uint GeomGroup = 0x80000000;
     public static readonly string[] Clips = { "a_walk_run", "a_sit_idle", "a_wave_hello" };
 
     /// <summary>Name, age and gender, body flag, texture colour and number of LODs of each part.</summary>

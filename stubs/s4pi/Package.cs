@@ -27,9 +27,9 @@ namespace s4pi.Interfaces
             Instance = instance;
         }
 
-        public uint ResourceType { get; set; }
-        public uint ResourceGroup { get; set; }
-        public ulong Instance { get; set; }
+        public uint ResourceType { get; }
+        public uint ResourceGroup { get; }
+        public ulong Instance { get; }
 
         public static TGIBlock Read(BinaryReader r) => new TGIBlock(r.ReadUInt32(), r.ReadUInt32(), r.ReadUInt64());
 

@@ -474,6 +474,13 @@ namespace SolneNia
         /// </summary>
         private void Wizard_Finished(object sender, RoutedEventArgs e)
         {
+            // An animation project makes no package, so there is nothing to save.
+            if (result == null)
+            {
+                Wizard.NextPage(Wizard.Pages[0]);
+                return;
+            }
+
             var tmp_path = System.IO.Path.GetTempFileName();
             result.SaveAs(tmp_path);
 

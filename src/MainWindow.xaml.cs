@@ -203,7 +203,7 @@ namespace SolneNia
         public MainWindow()
         {
             InitializeComponent();
-            SearchBox.InputFinished += SerachBox_KeyDown;
+            SearchBox.InputFinished += SearchBox_InputFinished;
             this.ckbStandalone.Checked += ckbStandalone_CheckChanged;
             this.ckbStandalone.Unchecked += ckbStandalone_CheckChanged;
             this.ckbReplace.Unchecked += ckbReplace_CheckChanged;
@@ -392,7 +392,7 @@ namespace SolneNia
             CASPItemListView.ItemsSource = joined;
         }
 
-        private void SerachBox_KeyDown(object sender, EventArgs e)
+        private void SearchBox_InputFinished(object sender, EventArgs e)
         {
             UpdateFilters();
         }

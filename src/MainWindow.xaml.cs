@@ -422,12 +422,12 @@ namespace SolneNia
             var result = ofd.ShowDialog();
             if (result == true)
             {
-                using (FileStream ofs = new FileStream(ofd.FileName, FileMode.Open))
+                using (FileStream ifs = new FileStream(ofd.FileName, FileMode.Open))
                 {
                     try
                     {
-                        var bytes = new BinaryReader(ofs);
-                        ddsData = bytes.ReadBytes((int)ofs.Length);
+                        var reader = new BinaryReader(ifs);
+                        ddsData = reader.ReadBytes((int)ifs.Length);
                         // The file is decoded as DDS first, so a file that cannot be parsed throws
                         // before the package is touched.
                         var dds = new DDSImage(ddsData);
@@ -445,12 +445,12 @@ namespace SolneNia
                                 var new_rle = new RLEResource(1, null);
                                 new_rle.ImportToRLE(s);
                                 var trg = (CASPartResourceTS4)currentTarget;
-                                var rleInstance = result_source.FindAll(ResourceTypes.RLE1).First(tgi => tgi.Instance == trg.TGIList[trg.DifussShadowKey].Instance);
+                                var old_rle = result_source.FindAll(ResourceTypes.RLE1).First(tgi => tgi.Instance == trg.TGIList[trg.DifussShadowKey].Instance);
                                 // The resource being replaced is matched on type, instance and
                                 // group.
-                                var i = this.result.GetResourceList.Find(x => x.ResourceType == rleInstance.ResourceType && x.Instance == rleInstance.Instance
-                                    && x.ResourceGroup == rleInstance.ResourceGroup);
-                                this.result.ReplaceResource(i, new_rle);
+                                var old_entry = this.result.GetResourceList.Find(x => x.ResourceType == old_rle.ResourceType && x.Instance == old_rle.Instance
+                                    && x.ResourceGroup == old_rle.ResourceGroup);
+                                this.result.ReplaceResource(old_entry, new_rle);
 
                                 LoadingScreen.Show(this, "Updating Preview Texture...", () =>
                                 {
@@ -579,26 +579,26 @@ namespace SolneNia
             {
                 var geomKey = lod.LODKeyList[j];
                 var geompackedtgi = trg.TGIList[geomKey];
-                var irTGI_GEOM = GetGeomFromPackage(result_source, geompackedtgi.Instance, geompackedtgi.ResourceGroup);
+                var geomResource = GetGeomFromPackage(result_source, geompackedtgi.Instance, geompackedtgi.ResourceGroup);
 
                 // The name encodes type-group-instance-index in hex, and the Blender import parses
                 // the first three parts back. For example, type 0x1234ABCD, group 0, instance
                 // 0x10, index 0 gives "1234ABCD-0000-00000010-0000.simgeom". X4/X8 only pad, so
                 // wider values keep all digits.
-                var golFullPath =
+                var geomFullPath =
                     Path.Combine(path,
                         $"{geompackedtgi.ResourceType:X4}-{geompackedtgi.ResourceGroup:X4}-{geompackedtgi.Instance:X8}-" +
                         $"{j:X4}.simgeom");
-                using (var fs = File.Create(golFullPath))
+                using (var fs = File.Create(geomFullPath))
                 {
-                    var data = irTGI_GEOM.AsBytes;
+                    var data = geomResource.AsBytes;
                     fs.Write(data, 0,data.Length);
                 }
             }
 
-            var sfd = new OpenFileDialog() { AddExtension = true, Filter = "Blender|*.blend" };
+            var ofd = new OpenFileDialog() { AddExtension = true, Filter = "Blender|*.blend" };
 
-            var isok = sfd.ShowDialog(this);
+            var isok = ofd.ShowDialog(this);
 
             if (isok != true) return;
 
@@ -613,7 +613,7 @@ namespace SolneNia
                    Debug.WriteLine(blender_version);
 
                    blender_util.InstallAddon();
-                   blender_util.ImportGeom(sfd.FileName, path);
+                   blender_util.ImportGeom(ofd.FileName, path);
                    foreach (var file in Directory.EnumerateFiles(path, "*.simgeom"))
                    {
                        var name = Path.GetFileNameWithoutExtension(file);
@@ -684,31 +684,31 @@ namespace SolneNia
             {
                 var geomKey = lod.LODKeyList[j];
                 var geompackedtgi = casp.TGIList[geomKey];
-                var irTGI_GEOM = GetGeomFromPackage(result_source, geompackedtgi.Instance, geompackedtgi.ResourceGroup);
+                var geomResource = GetGeomFromPackage(result_source, geompackedtgi.Instance, geompackedtgi.ResourceGroup);
 
-                var golFullPath =
+                var geomFullPath =
                     Path.Combine(custom_geom,
                         $"{geompackedtgi.ResourceType:X4}-{geompackedtgi.ResourceGroup:X4}-{geompackedtgi.Instance:X8}-" +
                         $"{j:X4}.simgeom");
-                using (var fs = File.Create(golFullPath))
+                using (var fs = File.Create(geomFullPath))
                 {
-                    var data = irTGI_GEOM.AsBytes;
+                    var data = geomResource.AsBytes;
                     fs.Write(data, 0,data.Length);
                 }
             }
 
             //detect age and gender and pass to exporter
-            var age = (AgeGenderFlagsTS4) casp.AgeGender;
+            var age_flags = (AgeGenderFlagsTS4) casp.AgeGender;
             var age_prefix = "";
             var gender_prefix = "";
 
-            if ((age & AgeGenderFlagsTS4.YoungAdult) != 0)
+            if ((age_flags & AgeGenderFlagsTS4.YoungAdult) != 0)
             {
                 age_prefix = "y";
-                if ((age & AgeGenderFlagsTS4.Male) != 0) gender_prefix = "m";
+                if ((age_flags & AgeGenderFlagsTS4.Male) != 0) gender_prefix = "m";
                 else gender_prefix = "f";
             }
-            else if ((age & AgeGenderFlagsTS4.Child) != 0)
+            else if ((age_flags & AgeGenderFlagsTS4.Child) != 0)
             {
                 age_prefix = "c";
                 gender_prefix = "u";
@@ -810,7 +810,7 @@ namespace SolneNia
             if (PreviewSimBody == null) return;
 
             var casp = (CASPartResourceTS4)currentTarget;
-            bool mesh_sub = casp.CASFlagList.Any(x => x.FlagCatagory == CASPFlags.FullBody);
+            bool mesh_full_body = casp.CASFlagList.Any(x => x.FlagCatagory == CASPFlags.FullBody);
             bool mesh_tops = casp.CASFlagList.Any(x => x.FlagCatagory == CASPFlags.BodyTop);
             bool mesh_bottoms = casp.CASFlagList.Any(x => x.FlagCatagory == CASPFlags.BodyBottom);
             bool mesh_shoes = casp.CASFlagList.Any(x => x.FlagCatagory == CASPFlags.Shoes);
@@ -819,7 +819,7 @@ namespace SolneNia
             var final_geoms = new List<GenericRCOLResource>();
 
             LoadGameMesh(PreviewSimBody.Head, final_geoms, final_images, lod_level);
-            if (!mesh_sub)
+            if (!mesh_full_body)
             {
                 if (!mesh_tops)
                 {
@@ -858,9 +858,9 @@ namespace SolneNia
                 // Shows the largest face and vertex counts over the GEOMs of this LOD, not their
                 // sum. For example, GEOMs with 300 and 500 faces show 500. Each GEOM's first chunk
                 // is taken as the GEOM block.
-                var geoms_test = geoms.Select(x => x.ChunkEntries.First().RCOLBlock).Cast<GEOM>();
-                var poly = geoms_test.Max(x => x.Faces.Count);
-                var vert = geoms_test.Max(x => x.VertexData.Count);
+                var geom_blocks = geoms.Select(x => x.ChunkEntries.First().RCOLBlock).Cast<GEOM>();
+                var poly = geom_blocks.Max(x => x.Faces.Count);
+                var vert = geom_blocks.Max(x => x.VertexData.Count);
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                 {
                     VertexCountTextBox.Text = vert.ToString();

@@ -253,18 +253,16 @@ namespace SolneNia
                         {
                             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                             {
+                                splash_screen_loader.ProgressBar.Value = game_file_table.ResourceIndex;
+                                splash_screen_loader.ProgressBar.Maximum = game_file_table.TotalResources;
+                                // Ratio times 100, e.g. resource 250 of 1000 shows "25%".
+                                // Before any resource is counted both values are 0, and 0/0 in
+                                // float is NaN, so the text is left unchanged rather than
+                                // showing "NaN%".
+                                var value = (float)game_file_table.ResourceIndex / game_file_table.TotalResources * 100.0f;
+                                if (!float.IsNaN(value))
                                 {
-                                    splash_screen_loader.ProgressBar.Value = game_file_table.ResourceIndex;
-                                    splash_screen_loader.ProgressBar.Maximum = game_file_table.TotalResources;
-                                    // Ratio times 100, e.g. resource 250 of 1000 shows "25%".
-                                    // Before any resource is counted both values are 0, and 0/0 in
-                                    // float is NaN, so the text is left unchanged rather than
-                                    // showing "NaN%".
-                                    var value = (float)game_file_table.ResourceIndex / game_file_table.TotalResources * 100.0f;
-                                    if (!float.IsNaN(value))
-                                    {
-                                        splash_screen_loader.ProgressText.Text = $"索引 {game_file_table.CurrentPackage} ({value:F0}%)";
-                                    }
+                                    splash_screen_loader.ProgressText.Text = $"索引 {game_file_table.CurrentPackage} ({value:F0}%)";
                                 }
                             }));
                         }
@@ -387,9 +385,7 @@ namespace SolneNia
                 result = result.Where(x => x.HasMesh);
             }
 
-            var joined = result.OrderBy(x => x.Name);
-
-            CASPItemListView.ItemsSource = joined;
+            CASPItemListView.ItemsSource = result.OrderBy(x => x.Name);
         }
 
         private void SearchBox_InputFinished(object sender, EventArgs e)
@@ -776,13 +772,10 @@ namespace SolneNia
 
         private Bitmap GetCurrentTargetBitmap()
         {
-            DDSImage dds = null;
-            {
-                var trg = (CASPartResourceTS4)currentTarget;
-                var tgi = trg.TGIList[trg.DifussShadowKey];
-                var resource = (RLEResource)result_source.Find(tgi).Data;
-                dds = new DDSImage((resource.ToDDS() as MemoryStream).ToArray());
-            }
+            var trg = (CASPartResourceTS4)currentTarget;
+            var tgi = trg.TGIList[trg.DifussShadowKey];
+            var resource = (RLEResource)result_source.Find(tgi).Data;
+            var dds = new DDSImage((resource.ToDDS() as MemoryStream).ToArray());
 
             return dds.images[0];
         }
@@ -849,8 +842,7 @@ namespace SolneNia
         {
             if (PreviewSimBody == null) return;
 
-            IEnumerable<GenericRCOLResource> geoms = null;
-            geoms = GetGeoms(lod_level);
+            var geoms = GetGeoms(lod_level);
 
             // count faces and vertices
             if (projectType == ProjectType.Mesh)
